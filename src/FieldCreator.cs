@@ -584,6 +584,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                     MessageBox.Show("File " + m_SettingsFileName + " is missing or invalid.\r\nThe operation cannot be completed.",
                         "Missing or Invalid File", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     this.Dispose();
+                    return;
                 }
 
                 // Convert settings to Settings.XML format

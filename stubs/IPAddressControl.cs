@@ -1,0 +1,7 @@
+// Replacement for the IPAddressControl library's address box: a plain TextBox whose Text is the dotted address.
+namespace IPAddressControlLib
+{
+    public class IPAddressControl : System.Windows.Forms.TextBox
+    {
+    }
+}
