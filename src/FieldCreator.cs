@@ -145,6 +145,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 }
                 catch (Exception e) 
                 {
+                    MessageBox.Show(e.Message, "TranslateSettings", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
 
@@ -442,6 +443,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
             private void button_Cancel_Click(object sender, EventArgs e)
             {
                 // Disposing the form closes it without writing or sending anything.
+                ss.Disconnect();
                 Dispose();
             }
             /// <summary>
@@ -499,11 +501,12 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                     else if (arg.StartsWith("/v"))
                     {
                         // A /v argument takes the form /vName=value and becomes the key "%Name%".
-                        // Without an '=' the s[1] access throws. A repeated name makes
-                        // Hashtable.Add throw.
-                        string[] s = arg.Split(new char[] { '=' });
+                        // The value is escaped for XML, since it is pasted into the settings text.
+                        // One without an '=' is skipped; a repeated name keeps the last value.
+                        string[] s = arg.Split(new char[] { '=' }, 2);
                         string szVarKey = "%" + s[0].Substring(2) + "%";
-                        m_htReplacementStrings.Add(szVarKey, s[1]);
+                        if (s.Length > 1)
+                            m_htReplacementStrings[szVarKey] = System.Security.SecurityElement.Escape(s[1]);
                     }
                     else if (arg.StartsWith(ARG_PATH))
                     {
@@ -597,6 +600,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                     return;
                 }
                 catch (XsltException eeeee) {
+                    MessageBox.Show("Could not process the XSL: " + m_TransformFileName + "\n\n" + eeeee.Message);
                     return;
                 }
 
@@ -657,8 +661,8 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                             }
                         }// foreach
                     } // if
-                    // When no prompted fields exist, the message is sent at once without showing
-                    // the form.
+                    // When no prompted fields exist, the /v values are put in place as on OK and the
+                    // message is sent at once without showing the form.
                     if (panelMain.Controls.Count > 0)
                     {
                         Complete();
@@ -677,7 +681,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                     }
                     else
                     {
-                        PrepareAndSendMessage();
+                        button_ok_Click(this, EventArgs.Empty);
                     }
                 }
                 else 

@@ -286,16 +286,16 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                     {
                         String[] as1;
 
-                        as1 = szArg.Split('=');
+                        as1 = szArg.Split(new char[] { '=' }, 2);
                         // "/vName=Value" is stored under the key "%Name%", the same shape
                         // fc_OnOkPressed gives prompted fields, so both kinds are substituted by
-                        // one plain text Replace over the settings XML.
+                        // one plain text Replace over the settings XML; the value is escaped for it.
                         string key = "%" + as1[0].Substring(2) +"%";
 
-                        // A second "/v" with the same name makes Hashtable.Add throw, and an
-                        // argument with no '=' leaves as1[1] out of range; both stop Load before
-                        // the settings file is read.
-                        m_htReplacementStrings.Add(key, as1[1]);
+                        // A second "/v" with the same name keeps the last value, and an argument
+                        // with no '=' is skipped.
+                        if (as1.Length > 1)
+                            m_htReplacementStrings[key] = System.Security.SecurityElement.Escape(as1[1]);
                     }
                     else
                         if (szArg.StartsWith(ARG_PATH)) // grab the settings from the XML file provided
@@ -515,9 +515,9 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                         }
                     }
                 }
-                // No controls means no prompted fields, so the settings are sent at once without
-                // any variable substitution; /v values are applied only in fc_OnOkPressed.
-                if (fc.Controls.Count > 0)
+                // No prompted fields means nothing to ask, so the settings are sent at once, with
+                // the /v values put in place by fc_OnOkPressed.
+                if (prompts.Count > 0)
                 {
                     fc.Complete();
                     fc.Show();
@@ -525,7 +525,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 else
                 {
                     // nothing to prompt - show ourselves
-                    PrepareAndSendMessage();
+                    fc_OnOkPressed(this, EventArgs.Empty);
                 }
             }
             else
@@ -546,7 +546,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
             foreach (System.Xml.XmlElement e1 in prompts)
             {
                 string fieldName = e1.GetAttribute("Name");
-                string value = fc.GetFieldStringValue(fieldName);
+                string value = fc.GetFieldStringValue(e1.GetAttribute("Path"));
                 string key = "%" + fieldName + "%";
                 // The field's text becomes its own %Name% placeholder so the Replace pass below
                 // writes in the entered value; a value containing another placeholder may be
@@ -569,8 +569,8 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 }
             }
         
-            // Replace works on raw text, so a value holding '<' or '&' makes the reloaded XML
-            // invalid and LoadXml throws.
+            // Replace works on raw text; the entered values come escaped from GetFieldStringValue
+            // and the /v values were escaped in Load, so the result reloads as XML.
             m_xd.LoadXml(xmlSettings);
             tb_main.Text += "Sending message - " + m_szAction + " to " + m_szDestCoreName + ":" + m_szDestAppName + "\r\n\r\n";
 

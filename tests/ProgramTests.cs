@@ -143,13 +143,14 @@ namespace TranslateSettings.Tests
         [Fact]
         public void WithoutPromptsSettingsGoAtOnceToSubDirOnLocalhost()
         {
-            Write("<Settings><Subsystem Name='Net'><Field Name='Mask'>255.0.0.0</Field></Subsystem></Settings>", "");
-            Process program = Start(false, "/actionApply", "/clientAgent");
+            Write("<Settings><Subsystem Name='Net'><Field Name='Mask'>255.0.0.0</Field><Field Name='Host'>%HOST%</Field></Subsystem></Settings>", "");
+            Process program = Start(false, "/actionApply", "/clientAgent", "\"/vHOST=R&D\"");
             string output = Finish(program, program.StandardOutput.ReadToEndAsync(), 20000);
 
             XmlDocument settings = new XmlDocument();
             settings.Load(Path.Combine(m_content, "SubDir", "settings.xml"));
             Assert.Equal("255.0.0.0", settings.SelectSingleNode("//Field[@Name='Mask']").InnerText);
+            Assert.Equal("R&D", settings.SelectSingleNode("//Field[@Name='Host']").InnerText);
             Assert.Equal("xxxxxxxxxxxx", settings.DocumentElement.GetAttribute("UniqueID"));
             Assert.Contains("DoAction core=LOCALHOST action=Apply client=Agent", output);
         }
@@ -172,17 +173,20 @@ namespace TranslateSettings.Tests
         public void ErrorsShowTheirBoxAndSendNothing()
         {
             Assert.DoesNotContain("DoAction", ShowsBox("^Usage$", null, false, "/actionApply"));
-            Assert.DoesNotContain("DoAction", ShowsBox("Missing or Invalid File", null, false, "/actionApply", "/clientAgent"));
+            string missing = ShowsBox("Missing or Invalid File", null, false, "/actionApply", "/clientAgent");
+            Assert.DoesNotContain("DoAction", missing);
+            Assert.DoesNotContain("Exception", missing);
             Assert.DoesNotContain("DoAction", ShowsBox("ActiveSync Monitor", PromptedSettings, true, "/actionApply", "/clientAgent"));
         }
 
+        // Answers the box with Return and gives what the program printed until it ends, five seconds at most.
         private string ShowsBox(string title, string settings, bool unreachable, params string[] args)
         {
             Write(settings, "");
             Process program = Start(unreachable, args);
             Task<string> output = program.StandardOutput.ReadToEndAsync();
-            Assert.True(Keys(title), title);
-            return Finish(program, output, 0);
+            Assert.True(Keys(title, "key Return"), title);
+            return Finish(program, output, 5000);
         }
     }
 }
