@@ -595,30 +595,30 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 try {
                     transform.Load(m_TransformFileName);
                 }
-                catch (XmlException eeeee) {
-                    MessageBox.Show("Could not load XSL transform: " + m_TransformFileName + "\n\n" + eeeee.Message);
+                catch (XmlException ex) {
+                    MessageBox.Show("Could not load XSL transform: " + m_TransformFileName + "\n\n" + ex.Message);
                     return;
                 }
-                catch (XsltException eeeee) {
-                    MessageBox.Show("Could not process the XSL: " + m_TransformFileName + "\n\n" + eeeee.Message);
+                catch (XsltException ex) {
+                    MessageBox.Show("Could not process the XSL: " + m_TransformFileName + "\n\n" + ex.Message);
                     return;
                 }
 
                 StringBuilder sb = new StringBuilder();
-                XmlWriterSettings s1 = new XmlWriterSettings();
-                XmlWriter w1 = XmlWriter.Create(sb,s1);
+                XmlWriterSettings writerSettings = new XmlWriterSettings();
+                XmlWriter writer = XmlWriter.Create(sb,writerSettings);
                 XsltArgumentList args = new XsltArgumentList();
                 // An empty namespace URI matches an unqualified xsl:param named UniqueID.
                 args.AddParam("UniqueID", "", m_szDeviceUniqueID);
                 try {
-                    transform.Transform(m_xd, args, w1);
+                    transform.Transform(m_xd, args, writer);
                 }
-                catch(XmlException exc){
+                catch(XmlException){
                     return;
                 }
                 // The writer must be closed before sb is read, or buffered output would be
                 // missing.
-                w1.Close();
+                writer.Close();
                 m_xd.LoadXml(sb.ToString());
 
                 uint rc = 0;
@@ -767,7 +767,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                         m_SendThread.Join();
                     }
                 }
-                catch (Exception e)
+                catch (Exception)
                 { }
 
                 Dispose();

@@ -401,10 +401,10 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
             System.Xml.XmlWriterSettings writerSettings = new System.Xml.XmlWriterSettings();
             // The transform writes into memory rather than over m_xd, because m_xd is its input;
             // the result is loaded back into m_xd only after the writer is closed and flushed.
-            System.Xml.XmlWriter x = System.Xml.XmlWriter.Create(builder, writerSettings);
+            System.Xml.XmlWriter writer = System.Xml.XmlWriter.Create(builder, writerSettings);
             try
             {
-                tfSettings.Transform(m_xd, x);
+                tfSettings.Transform(m_xd, writer);
             }
             catch (XmlException ex)
             {
@@ -413,7 +413,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 tb_main.Text = "Could not perform transform\n\n" + ex.Message;
                 return;
             }
-            x.Close();
+            writer.Close();
             // reload it from memory
             m_xd.LoadXml(builder.ToString());
 			
