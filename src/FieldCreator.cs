@@ -124,9 +124,9 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 this.Load += new EventHandler(FieldCreator_Load);
                 // The process id in hex makes the name unique per process, e.g. id 4660 gives
                 // "XltSets1234".
-                string iqPath = "XltSets" + Process.GetCurrentProcess().Id.ToString("x");
+                string clientName = "XltSets" + Process.GetCurrentProcess().Id.ToString("x");
 
-                ss = new SS_ApiEx(iqPath);
+                ss = new SS_ApiEx(clientName);
                 byte[] pubKey = Encoding.UTF8.GetBytes("YOUR_SMARTSYSTEMS_PUBLIC_KEY");
                 ss.Init(pubKey);
             }
@@ -470,10 +470,10 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 xmlSettings = m_xd.OuterXml;
                 if (m_htReplacementStrings.Keys.Count > 0)
                 {
-                    foreach (string value in m_htReplacementStrings.Keys)
+                    foreach (string key in m_htReplacementStrings.Keys)
                     {
-                        string replacement = (string)m_htReplacementStrings[value];
-                        xmlSettings = xmlSettings.Replace(value, (string)m_htReplacementStrings[value]);
+                        string replacement = (string)m_htReplacementStrings[key];
+                        xmlSettings = xmlSettings.Replace(key, replacement);
                     }
                 }
                 // Reloading parses the result again. The escaping in GetFieldStringValue keeps it
@@ -510,11 +510,11 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                     }
                     else if (arg.StartsWith(ARG_PATH))
                     {
-                        string szDirectory = arg.Substring(ARG_PATH.Length);
+                        string szMessageFile = arg.Substring(ARG_PATH.Length);
                         // The message file is read before it is deleted. After this, the file
                         // exists only in docMessage.
-                        docMessage.Load(szDirectory);
-                        File.Delete(szDirectory);
+                        docMessage.Load(szMessageFile);
+                        File.Delete(szMessageFile);
 
                         // RootDirectory from the message is only used when the content folder is
                         // still empty.
@@ -789,18 +789,18 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 // A Subsystem element's path is just its own name.
                 if (element.Name != "Subsystem")
                 {
-                    XmlNode grouped = element.ParentNode;
-                    while (grouped != null)
+                    XmlNode parent = element.ParentNode;
+                    while (parent != null)
                     {
-                        name = grouped.Attributes["Name"];
+                        name = parent.Attributes["Name"];
                         szPath.Insert(0, "\\" + name.Value);
-                        if (grouped.Name == "Subsystem")
+                        if (parent.Name == "Subsystem")
                         {
-                            grouped = null;
+                            parent = null;
                         }
                         else
                         {
-                            grouped = grouped.ParentNode;
+                            parent = parent.ParentNode;
                         }
                     }
                 }

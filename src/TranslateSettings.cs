@@ -565,7 +565,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 foreach (string key in m_htReplacementStrings.Keys)
                 {
                     string val = (string)m_htReplacementStrings[key];
-                    xmlSettings = xmlSettings.Replace(key, (string)m_htReplacementStrings[key]);
+                    xmlSettings = xmlSettings.Replace(key, val);
                 }
             }
         
