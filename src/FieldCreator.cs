@@ -167,7 +167,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 Label lbl = new Label();
                 lbl.AutoSize = true;
                 lbl.Text = path;
-                lbl.Location = new System.Drawing.Point(10, m_iVerticalPosition);
+                lbl.Location = new System.Drawing.Point(m_iHSpacing, m_iVerticalPosition);
                 lbl.Name = "label" + m_iVerticalPosition;
                 lbl.TabIndex = 0;
                 lbl.Visible = true;
@@ -362,10 +362,10 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
             /// </summary>
             public string GetFieldStringValue(string name)
             {
-                object ctl = m_values[name];
+                Control ctl = m_values[name];
                 if (ctl is CheckBox)
                 {                
-                    object oDefault = (ctl as Control).Tag;
+                    object oDefault = ctl.Tag;
                     if((string)oDefault == "0" || (string)oDefault =="1")
                     {
                         if(((CheckBox)ctl).Checked)
@@ -381,7 +381,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 // and still reload as XML.
                 StringBuilder val = new StringBuilder();
                 XmlTextWriter writer = new XmlTextWriter(new StringWriter(val));
-                writer.WriteString(((Control)ctl).Text);
+                writer.WriteString(ctl.Text);
                 return val.ToString();
             }
 
@@ -429,7 +429,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
             {
                 foreach (KeyValuePair<string, Control> ctl in m_values)
                 {
-                    Control c = ctl.Value as Control;
+                    Control c = ctl.Value;
                     c.Location = new System.Drawing.Point(m_iHSpacing, c.Location.Y);
                 }
                 // The buttons get the last tab stops so they follow all the generated fields.
@@ -456,7 +456,6 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 this.Visible = false;
                 foreach (XmlElement promptElement in prompts)
                 {
-                    string name = promptElement.GetAttribute("Name");
                     string path = determinePath(promptElement);
                     string val = GetFieldStringValue(path);
                     string szReplace = "%" + path + "%";
@@ -621,11 +620,10 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 writer.Close();
                 m_xd.LoadXml(sb.ToString());
 
-                uint rc = 0;
                 // The value passed to Connect is a timeout. Any nonzero return code means the
                 // connection failed and the program exits.
-                rc = ss.Connect(1000);
-                SetMessageText("Connect rc 0x{0:X4}" + "\r\n");
+                uint rc = ss.Connect(1000);
+                SetMessageText(string.Format("Connect rc 0x{0:X4}\r\n", rc));
                 if (rc != 0)
                 {
                     MessageBox.Show("Unable to open Connection to SmartSystems", "SmartSystems ActiveSync Monitor");
@@ -654,7 +652,6 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                             string value = promptElement.InnerText;
                             string path = determinePath(promptElement);
                             string type = promptElement.GetAttribute("Type");
-                            string subtype = promptElement.GetAttribute("Subtype");
                             if (type != null)
                             {                              
                                 AddField(name, path, value, type);

@@ -456,10 +456,8 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
 
         private void TranslateSettings_Activated(object sender, EventArgs e)
         {
-            uint RC = 0;
-
             // Init() in ss.Connect(), 1000 is the timeout (in ms) for the Init() call in the API 
-            RC = ss.Connect(1000);
+            uint RC = ss.Connect(1000);
             
             statusBar1.Panels[0].Text = String.Format("Connect rc 0x{0:X4}\r\n",RC);
 
@@ -505,7 +503,6 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                         string fieldCurrentValue = e1.InnerText;
                         string fieldPath = e1.GetAttribute("Path");
                         string fieldType = e1.GetAttribute("Type");
-                        string fieldSubType = e1.GetAttribute("Subtype");
 
                         // GetAttribute returns an empty string rather than null when the attribute
                         // is absent, so every prompted field is offered, even one with no Type.
@@ -524,7 +521,7 @@ namespace Intermec.Application.SmartSystems.TranslateSettings
                 }
                 else
                 {
-                    // nothing to prompt - show ourselves
+                    // nothing to prompt
                     fc_OnOkPressed(this, EventArgs.Empty);
                 }
             }
